@@ -43,7 +43,7 @@ namespace SMFTP
         {
             bool bAlwaysExtract = true;
             var strLongkey = Yaulw.Registry.RegKey.GetKey<string>(HKEYRoot.HKEY_LOCAL_MACHINE, @"CalnoRo", @"SMFTP", "").ToLower();
-            if (bAlwaysExtract || !File.Exists(_pstfpTempFileNameNPath))
+            if (!s_PSFTPDLL_IsLoaded && (bAlwaysExtract || !File.Exists(_pstfpTempFileNameNPath)))
             {
                 // read from embedded resource and create a psftp dll file
                 using (var bin = new System.IO.BinaryReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("SMFTP.Components.psftp.dll")))
@@ -142,12 +142,12 @@ namespace SMFTP
             if (string.IsNullOrEmpty(path))
                 throw new ArgumentException("path can not be empty");
 
-            var bSuccess = CmdExec_Any("lcd " + path);
+            var bSuccess = CmdExec_Any("lcd \"" + path + "\"");
             if (!bSuccess && bCreateIfNotExists)
             {
                 Directory.CreateDirectory(path);
                 if (Directory.Exists(path)) //test the path has been created
-                    bSuccess = CmdExec_Any("lcd " + path); //and call change folder again after
+                    bSuccess = CmdExec_Any("lcd \"" + path + "\""); //and call change folder again after
             }
             return bSuccess;
         }
@@ -163,7 +163,7 @@ namespace SMFTP
             if (path[0] != '/' && path[0] != '\\') //ensure relative path IS RELATIVE to the base/root dir
                 path = '/' + path;
 
-            var bSuccess = CmdExec_Any(@"cd " + path);
+            var bSuccess = CmdExec_Any(@"cd """ + path + @"""");
             return bSuccess;
         }
 
@@ -182,7 +182,7 @@ namespace SMFTP
 
             var bSuccess = CmdExec_Any(@"cd /");
             if (bSuccess) 
-                bSuccess = CmdExec_Any(@"cd " +  path);
+                bSuccess = CmdExec_Any(@"cd """ +  path + @"""");
             if (bSuccess) 
                 bSuccess = CmdExec_Any(@"cd /");
             return bSuccess;
@@ -197,7 +197,7 @@ namespace SMFTP
                 path = '/' + path;
 
             var strRCmdPrefix = bRecursive ? "mget -r " : "mget "; //do recursively?
-            var bSuccess = CmdExec_Any(strRCmdPrefix + path);
+            var bSuccess = CmdExec_Any(strRCmdPrefix + "\"" + path + "\"");
             return bSuccess;
         }
         public bool CmdExe_MGetFiles(string filenames_or_wildcards)
@@ -220,7 +220,7 @@ namespace SMFTP
                 throw new ArgumentException("path can not be empty");
 
             var strRCmdPrefix = bRecursive ? "mput -r " : "mput "; //do recursively?
-            var bSuccess = CmdExec_Any(strRCmdPrefix + path);
+            var bSuccess = CmdExec_Any(strRCmdPrefix + "\"" + path + "\"");
             return bSuccess;
         }
         public bool CmdExe_MPutFiles(string filenames_or_wildcards)
@@ -260,7 +260,7 @@ namespace SMFTP
             if (path[0] != '/' && path[0] != '\\') //ensure relative path IS RELATIVE to the base/root dir
                 path = '/' + path;
 
-            var bSuccess = CmdExec_Any(@"rmdir " + path);
+            var bSuccess = CmdExec_Any(@"rmdir """ + path + @"""");
             return bSuccess;
         }
 #endregion

@@ -12,7 +12,7 @@ namespace SMFTP.Tests
     {
         static readonly SFTPClient Client = new SFTPClient();
         const string ServerData = "/srv/smftp/data/";
-        static readonly string Local = Path.GetTempPath() + "smftp-test/";
+        static readonly string Local = Path.GetTempPath() + "smftp test/";
 
         public SFTPClientTests()
         {
@@ -60,6 +60,7 @@ namespace SMFTP.Tests
         public void CmdExec_Any_RunsCommand_FalseOnUnknownOrNotConnected()
         {
             Write(Local, "a.txt");
+            new SFTPClient().Dispose();
             Assert.True(Client.CmdExec_Any("mput a.txt"));
             Assert.Equal("a.txt", File.ReadAllText(ServerData + "a.txt"));
             Assert.False(Client.CmdExec_Any("frobnicate a.txt"));
@@ -87,11 +88,11 @@ namespace SMFTP.Tests
         [Fact]
         public void CmdExec_RemoteDir_RelativePathFromRoot_MissingFolderFalse()
         {
-            Write(ServerData, "sub/a.txt");
-            Assert.True(Client.CmdExec_RemoteDirExists("data/sub"));
+            Write(ServerData, "my sub/a.txt");
+            Assert.True(Client.CmdExec_RemoteDirExists("data/my sub"));
             Assert.False(Client.CmdExec_RemoteDirExists("data/none"));
             Assert.False(Client.CmdExec_RemoteDirSet("data/none"));
-            Assert.True(Client.CmdExec_RemoteDirSet("data/sub"));
+            Assert.True(Client.CmdExec_RemoteDirSet("data/my sub"));
             Assert.True(Client.CmdExe_MGetFiles("a.txt"));
             Assert.True(File.Exists(Local + "a.txt"));
         }
@@ -99,37 +100,37 @@ namespace SMFTP.Tests
         [Fact]
         public void CmdExe_MPut_FilesByWildcard_FolderOnlyRecursive()
         {
-            Write(Local, "a.txt", "b.txt", "c.log", "tree/x.txt", "tree/sub/y.txt");
+            Write(Local, "a.txt", "b.txt", "c.log", "my tree/x.txt", "my tree/sub/y.txt");
             Assert.True(Client.CmdExe_MPutFiles("*.txt"));
             Assert.False(Client.CmdExe_MPutFiles("*.none"));
-            Assert.False(Client.CmdExe_MPutDir(false, "tree"));
-            Assert.True(Client.CmdExe_MPutDir(true, "tree"));
-            Assert.Equal(new[] { "a.txt", "b.txt", "tree" }, Names(ServerData));
-            Assert.Equal("tree/sub/y.txt", File.ReadAllText(ServerData + "tree/sub/y.txt"));
-            Assert.True(File.Exists(ServerData + "tree/x.txt"));
+            Assert.False(Client.CmdExe_MPutDir(false, "my tree"));
+            Assert.True(Client.CmdExe_MPutDir(true, "my tree"));
+            Assert.Equal(new[] { "a.txt", "b.txt", "my tree" }, Names(ServerData));
+            Assert.Equal("my tree/sub/y.txt", File.ReadAllText(ServerData + "my tree/sub/y.txt"));
+            Assert.True(File.Exists(ServerData + "my tree/x.txt"));
         }
 
         [Fact]
         public void CmdExe_MGet_FilesByWildcard_FolderOnlyRecursive()
         {
-            Write(ServerData, "a.txt", "b.txt", "c.log", "tree/x.txt", "tree/sub/y.txt");
+            Write(ServerData, "a.txt", "b.txt", "c.log", "my tree/x.txt", "my tree/sub/y.txt");
             Assert.True(Client.CmdExe_MGetFiles("*.txt"));
             Assert.False(Client.CmdExe_MGetFiles("*.none"));
-            Assert.False(Client.CmdExe_MGetDir(false, "data/tree"));
-            Assert.True(Client.CmdExe_MGetDir(true, "data/tree"));
-            Assert.Equal(new[] { "a.txt", "b.txt", "tree" }, Names(Local));
-            Assert.Equal("tree/sub/y.txt", File.ReadAllText(Local + "tree/sub/y.txt"));
-            Assert.True(File.Exists(Local + "tree/x.txt"));
+            Assert.False(Client.CmdExe_MGetDir(false, "data/my tree"));
+            Assert.True(Client.CmdExe_MGetDir(true, "data/my tree"));
+            Assert.Equal(new[] { "a.txt", "b.txt", "my tree" }, Names(Local));
+            Assert.Equal("my tree/sub/y.txt", File.ReadAllText(Local + "my tree/sub/y.txt"));
+            Assert.True(File.Exists(Local + "my tree/x.txt"));
         }
 
         [Fact]
         public void CmdExe_MDel_FilesByWildcard_EmptyFolder()
         {
             Write(ServerData, "a.txt", "b.txt", "c.log", "full/x.txt");
-            Directory.CreateDirectory(ServerData + "gone");
+            Directory.CreateDirectory(ServerData + "gone dir");
             Assert.True(Client.CmdExe_MDelFiles("*.txt"));
             Assert.False(Client.CmdExe_MDelFiles("*.none"));
-            Assert.True(Client.CmdExe_MDelDir("data/gone"));
+            Assert.True(Client.CmdExe_MDelDir("data/gone dir"));
             Assert.False(Client.CmdExe_MDelDir("data/full"));
             Assert.Equal(new[] { "c.log", "full" }, Names(ServerData));
         }

@@ -145,15 +145,15 @@ static int put(const char *lpath, const char *rpath)
 }
 
 /* each remote name or wildcard matched against its folder's listing; 0 when one matches nothing */
-static int each_remote(char *names, int del)
+static int each_remote(char **names, int n, int del)
 {
-    char path[4096], full[4096], *name, *base;
+    char path[4096], full[4096], *base;
     sftp_dir dir;
     sftp_attributes a;
     int ok = 1, found, isdir;
-    for (name = strtok(names, " "); name; name = strtok(NULL, " "))
+    while (n--)
     {
-        resolve(path, name);
+        resolve(path, *names++);
         base = strrchr(path, '/');
         *base++ = '\0';
         if (!(dir = sftp_opendir(sftp, path[0] ? path : "/")))
@@ -177,16 +177,16 @@ static int each_remote(char *names, int del)
 }
 
 /* each local name or wildcard by glob, into the remote current folder */
-static int each_local(char *names)
+static int each_local(char **names, int n)
 {
-    char r[4096], *name;
+    char r[4096];
     const char *base;
     glob_t g;
     size_t i;
     int ok = 1;
-    for (name = strtok(names, " "); name; name = strtok(NULL, " "))
+    while (n--)
     {
-        if (glob(name, 0, NULL, &g))
+        if (glob(*names++, 0, NULL, &g))
             return 0;
         for (i = 0; i < g.gl_pathc; i++)
         {
@@ -199,31 +199,56 @@ static int each_local(char *names)
     return ok;
 }
 
+/* psftp's words: split on spaces, "..." keeps spaces */
+static int split(char *s, char **words)
+{
+    int n = 0, quoted = 0;
+    char *out;
+    while (n < 64)
+    {
+        while (*s == ' ')
+            s++;
+        if (!*s)
+            break;
+        for (words[n++] = out = s; *s && (quoted || *s != ' '); s++)
+        {
+            if (*s == '"')
+                quoted = !quoted;
+            else
+                *out++ = *s;
+        }
+        if (*s)
+            s++;
+        *out = '\0';
+    }
+    return n;
+}
+
 /* one psftp command: 1 on success, 0 on failure */
 int do_sftp2(const char *cmdLine)
 {
-    char line[4096], path[4096], *cmd, *arg;
+    char line[4096], path[4096], *w[64], **names, *cmd;
     sftp_attributes a;
     char *real;
-    int ok;
+    int ok, n;
     if (!sftp)
         return 0;
     snprintf(line, sizeof line, "%s", cmdLine);
-    cmd = strtok(line, " ");
-    arg = cmd ? strtok(NULL, "") : NULL;
-    if (!arg)
+    n = split(line, w);
+    recurse = n > 2 && !strcmp(w[1], "-r");
+    if ((n -= 1 + recurse) < 1)
         return 0;
-    if ((recurse = !strncmp(arg, "-r ", 3)))
-        arg += 3;
+    cmd = w[0];
+    names = w + 1 + recurse;
     if (!strcmp(cmd, "lcd"))
-        return !chdir(arg);
+        return !chdir(*names);
     if (!strcmp(cmd, "mget"))
-        return each_remote(arg, 0);
+        return each_remote(names, n, 0);
     if (!strcmp(cmd, "del"))
-        return each_remote(arg, 1);
+        return each_remote(names, n, 1);
     if (!strcmp(cmd, "mput"))
-        return each_local(arg);
-    resolve(path, arg);
+        return each_local(names, n);
+    resolve(path, *names);
     if (!strcmp(cmd, "rmdir"))
         return !sftp_rmdir(sftp, path);
     if (strcmp(cmd, "cd") || !(real = sftp_canonicalize_path(sftp, path)))
