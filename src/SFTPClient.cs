@@ -37,17 +37,17 @@ namespace SMFTP
         static bool s_PSFTPDLL_IsLoaded = false;
         bool _IsConnected = false;
         bool _disposed = false;
-        readonly string _pstfpTempFileNameNPath = Path.GetTempPath() + PSFTP_FILENAME;
+        readonly string _psftpTempFileNameNPath = Path.GetTempPath() + PSFTP_FILENAME;
 #endregion
         public SFTPClient()
         {
             bool bAlwaysExtract = true;
             var strLongkey = Yaulw.Registry.RegKey.GetKey<string>(HKEYRoot.HKEY_LOCAL_MACHINE, @"CalnoRo", @"SMFTP", "").ToLower();
-            if (!s_PSFTPDLL_IsLoaded && (bAlwaysExtract || !File.Exists(_pstfpTempFileNameNPath)))
+            if (!s_PSFTPDLL_IsLoaded && (bAlwaysExtract || !File.Exists(_psftpTempFileNameNPath)))
             {
                 // read from embedded resource and create a psftp dll file
                 using (var bin = new System.IO.BinaryReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("SMFTP.Components.psftp.dll")))
-                using (var fs = new System.IO.BinaryWriter(new System.IO.FileStream(_pstfpTempFileNameNPath, System.IO.FileMode.Create)))
+                using (var fs = new System.IO.BinaryWriter(new System.IO.FileStream(_psftpTempFileNameNPath, System.IO.FileMode.Create)))
                 {
                     // create a byte buffer for copying
                     byte[] arBytes = new byte[65536];
@@ -68,11 +68,11 @@ namespace SMFTP
             // load psftp dynamically
             if (!s_PSFTPDLL_IsLoaded)
             {
-                var ptrModule = LoadLibrary(_pstfpTempFileNameNPath);
+                var ptrModule = LoadLibrary(_psftpTempFileNameNPath);
                 s_PSFTPDLL_IsLoaded = ptrModule != System.IntPtr.Zero;
             }
             if (!s_PSFTPDLL_IsLoaded)
-                throw new Exception("Failed to load " + _pstfpTempFileNameNPath + ". Something terrible is wrong");
+                throw new Exception("Failed to load " + _psftpTempFileNameNPath + ". Something terrible is wrong");
 
         }
 
