@@ -130,8 +130,7 @@ namespace SMFTP
         {
             if (_IsConnected)
             {
-                var result = (do_sftp2(Command) == 1);
-                return result;
+                return do_sftp2(Command) == 1;
             }
             return false;
         }
@@ -163,8 +162,7 @@ namespace SMFTP
             if (path[0] != '/' && path[0] != '\\') //ensure relative path IS RELATIVE to the base/root dir
                 path = '/' + path;
 
-            var bSuccess = CmdExec_Any(@"cd """ + path + @"""");
-            return bSuccess;
+            return CmdExec_Any(@"cd """ + path + @"""");
         }
 
         /// <summary>
@@ -197,8 +195,7 @@ namespace SMFTP
                 path = '/' + path;
 
             var strRCmdPrefix = bRecursive ? "mget -r " : "mget "; //do recursively?
-            var bSuccess = CmdExec_Any(strRCmdPrefix + "\"" + path + "\"");
-            return bSuccess;
+            return CmdExec_Any(strRCmdPrefix + "\"" + path + "\"");
         }
         public bool CmdExe_MGetFiles(string filenames_or_wildcards)
         {
@@ -207,8 +204,7 @@ namespace SMFTP
             if (string.IsNullOrEmpty(filenames_or_wildcards))
                 throw new ArgumentException("filenames_or_wildcards can not be empty");
 
-            var bSuccess = CmdExec_Any("mget " + filenames_or_wildcards);
-            return bSuccess;
+            return CmdExec_Any("mget " + filenames_or_wildcards);
         }
 
 
@@ -220,8 +216,7 @@ namespace SMFTP
                 throw new ArgumentException("path can not be empty");
 
             var strRCmdPrefix = bRecursive ? "mput -r " : "mput "; //do recursively?
-            var bSuccess = CmdExec_Any(strRCmdPrefix + "\"" + path + "\"");
-            return bSuccess;
+            return CmdExec_Any(strRCmdPrefix + "\"" + path + "\"");
         }
         public bool CmdExe_MPutFiles(string filenames_or_wildcards)
         {
@@ -230,8 +225,7 @@ namespace SMFTP
             if (string.IsNullOrEmpty(filenames_or_wildcards))
                 throw new ArgumentException("filenames_or_wildcards can not be empty");
 
-            var bSuccess = CmdExec_Any("mput " + filenames_or_wildcards);
-            return bSuccess;
+            return CmdExec_Any("mput " + filenames_or_wildcards);
         }
 
        
@@ -243,8 +237,7 @@ namespace SMFTP
             if (string.IsNullOrEmpty(filenames_or_wildcards))
                 throw new ArgumentException("filenames_or_wildcards can not be empty");
 
-            var bSuccess = CmdExec_Any("del " + filenames_or_wildcards);
-            return bSuccess;
+            return CmdExec_Any("del " + filenames_or_wildcards);
         }
         /// <summary>
         /// DISMANTLE BUT GENTLY... REMOVES a directory.
@@ -260,8 +253,7 @@ namespace SMFTP
             if (path[0] != '/' && path[0] != '\\') //ensure relative path IS RELATIVE to the base/root dir
                 path = '/' + path;
 
-            var bSuccess = CmdExec_Any(@"rmdir """ + path + @"""");
-            return bSuccess;
+            return CmdExec_Any(@"rmdir """ + path + @"""");
         }
 #endregion
 #region "IDisposable"
