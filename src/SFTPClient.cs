@@ -100,7 +100,7 @@ namespace SMFTP
 
             var iResult = dllmain(10, new string[]
             {
-                Assembly.GetExecutingAssembly().Location.ToString(),
+                Assembly.GetExecutingAssembly().Location,
                 "-l", username,
                 "-pw",password,
                 "-P",port,
